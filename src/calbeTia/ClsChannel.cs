@@ -1,0 +1,69 @@
+using System;
+using System.Data;
+using Google.Cloud.Firestore;
+using System.Text;
+using Google.Cloud.Firestore.V1;
+using Google.Cloud.PubSub.V1;
+using Grpc.Core;
+using System.Threading.Tasks;
+using System.Linq;
+using System.Threading;
+
+namespace calbeTia
+{
+    public class ClsChannel
+    {
+        public async Task Listen()
+        {
+            string subid = "clientQ-worker-" + Global.auth.workerId;
+
+            SubscriptionName subscriptionName = null;
+            Global.AddInfo("Wait to listen channel " + subid);
+            try
+            {
+                SubscriberServiceApiClient subscriberService = await SubscriberServiceApiClient.CreateAsync();
+                TopicName topicName = TopicName.FromProjectTopic(Global.projectId, Global.topicClient);
+                subscriptionName = new SubscriptionName(Global.projectId, subid);
+                await subscriberService.CreateSubscriptionAsync(subscriptionName, topicName, pushConfig: null, ackDeadlineSeconds: 10);
+            }
+            catch (RpcException ex)
+            {
+                Global.AddInfo($"Subscription {subid} existed. Exception: {ex.StatusCode}");
+                Global.AddInfo("*** WARNING: overwrite the existed Subscription " + subid + ". ***");
+            }
+
+            SubscriberClient subscriber = await SubscriberClient.CreateAsync(subscriptionName);
+            Global.AddInfo("Listen to " + subid);
+
+            Global.subscriptionId = subid;
+            var startTask = subscriber.StartAsync((PubsubMessage message, CancellationToken cancel) =>
+            {
+                string value = Encoding.UTF8.GetString(message.Data.ToArray());
+                Global.monitor.RunCommand(value).Wait();
+                return Task.FromResult(SubscriberClient.Reply.Ack);
+            });
+        }
+
+        internal async Task RemoveSubscription()
+        {
+            bool found = false;
+            try
+            {
+                // remove subcription
+                string subId = Global.subscriptionId;
+                string projectId = Global.projectId;
+                if (!string.IsNullOrEmpty(subId))
+                {
+                    Global.AddInfo("Wait to remove channel " + subId);
+                    SubscriberServiceApiClient subscriberService = SubscriberServiceApiClient.Create();
+                    SubscriptionName subscriptionName = new SubscriptionName(projectId, subId);
+                    await subscriberService.DeleteSubscriptionAsync(subscriptionName);
+                }
+
+            }
+            catch (Exception ex) {
+                Global.AddInfo("Exception: " + ex.Message);
+            }
+        }
+    }
+}
