@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using Google.Cloud.Firestore;
 using System.Text;
-using Google.Cloud.Firestore.V1;
 using Google.Cloud.PubSub.V1;
 using Grpc.Core;
 using System.Threading.Tasks;
@@ -38,7 +37,7 @@ namespace calbeTia
             Global.subscriptionId = subid;
             var startTask = subscriber.StartAsync((PubsubMessage message, CancellationToken cancel) =>
             {
-                string value = Encoding.UTF8.GetString(message.Data.ToArray());
+                string value = System.Text.Encoding.UTF8.GetString(message.Data.ToArray());
                 Global.monitor.RunCommand(value).Wait();
                 return Task.FromResult(SubscriberClient.Reply.Ack);
             });

@@ -4,7 +4,6 @@ using System.Data;
 using System.Globalization;
 using System.Threading.Tasks;
 using Google.Cloud.Firestore;
-using Google.Cloud.Firestore.V1;
 using Binance.API.Csharp.Client.Models.WebSocket;
 
 namespace calbeTia

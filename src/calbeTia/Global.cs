@@ -1,4 +1,4 @@
-using AsyncCollection;
+using Nito.AsyncEx;
 using Binance.API.Csharp.Client.Models.WebSocket;
 using System;
 using System.Collections.Concurrent;
