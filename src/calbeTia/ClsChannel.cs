@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using Google.Cloud.Firestore;
 using System.Text;
+using Google.Api.Gax;
 using Google.Cloud.PubSub.V1;
 using Grpc.Core;
 using System.Threading.Tasks;
@@ -20,7 +21,7 @@ namespace calbeTia
             Global.AddInfo("Wait to listen channel " + subid);
             try
             {
-                SubscriberServiceApiClient subscriberService = await SubscriberServiceApiClient.CreateAsync();
+                SubscriberServiceApiClient subscriberService = await new SubscriberServiceApiClientBuilder { EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.BuildAsync();
                 TopicName topicName = TopicName.FromProjectTopic(Global.projectId, Global.topicClient);
                 subscriptionName = new SubscriptionName(Global.projectId, subid);
                 await subscriberService.CreateSubscriptionAsync(subscriptionName, topicName, pushConfig: null, ackDeadlineSeconds: 10);
@@ -31,7 +32,7 @@ namespace calbeTia
                 Global.AddInfo("*** WARNING: overwrite the existed Subscription " + subid + ". ***");
             }
 
-            SubscriberClient subscriber = await SubscriberClient.CreateAsync(subscriptionName);
+            SubscriberClient subscriber = await new SubscriberClientBuilder { SubscriptionName = subscriptionName, EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.BuildAsync();
             Global.AddInfo("Listen to " + subid);
 
             Global.subscriptionId = subid;
@@ -54,7 +55,7 @@ namespace calbeTia
                 if (!string.IsNullOrEmpty(subId))
                 {
                     Global.AddInfo("Wait to remove channel " + subId);
-                    SubscriberServiceApiClient subscriberService = SubscriberServiceApiClient.Create();
+                    SubscriberServiceApiClient subscriberService = new SubscriberServiceApiClientBuilder { EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.Build();
                     SubscriptionName subscriptionName = new SubscriptionName(projectId, subId);
                     await subscriberService.DeleteSubscriptionAsync(subscriptionName);
                 }

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Google.Api.Gax;
 using Google.Cloud.PubSub.V1;
 using Newtonsoft.Json;
 using Google.Protobuf.Collections;
@@ -31,6 +32,7 @@ namespace calbeTia
             while (true)
             {
                 await Task.Delay(1000);
+                await SendAlive();
             }
         }
 
@@ -41,7 +43,7 @@ namespace calbeTia
             var topicName = TopicName.FromProjectTopic(Global.projectId, topicId);
 
             if (_publisher == null)
-                _publisher = await PublisherClient.CreateAsync(topicName);
+                _publisher = await new PublisherClientBuilder { TopicName = topicName, EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.BuildAsync();
             await _publisher.PublishAsync(msg);
         }
 

@@ -111,7 +111,7 @@ namespace calbeTia
         {
             try
             {
-                string url = "https://script.google.com/macros/s/YOUR_SCRIPT_ID";
+                string url = Environment.GetEnvironmentVariable("CYPERBOT_URL") ?? "https://script.google.com/macros/s/YOUR_SCRIPT_ID";
                 url += "/exec?say=";
                 url += "[worker-" + Global.auth.workerId + "] " + info;
                 using (HttpClient client = new HttpClient())

@@ -63,7 +63,8 @@ namespace calbeTia
             string msg2 = "## STOP ## " + msg;
             Global.AddInfo(msg2);
             _ = Global.monitor.SendMessage(msg2);
-            await Global.workStrategy.DoStopStrategy();
+            if (Global.workStrategy != null)
+                await Global.workStrategy.DoStopStrategy();
             await Global.agent.DoLogout();
             await Global.channel.RemoveSubscription();
             await Global.monitor.SendStatus("notify", "stop");

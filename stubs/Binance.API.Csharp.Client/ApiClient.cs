@@ -24,12 +24,15 @@ namespace Binance.API.Csharp.Client.Models.WebSocket
         [JsonProperty("T")] public long TradeTime { get; set; }
     }
 
-    // the "o" object of an ORDER_TRADE_UPDATE event
+    // the "o" object of an ORDER_TRADE_UPDATE event; "x" and "L" are named so that they don't
+    // fall on "X" and "l", as Json.NET matches a name without its own property case-insensitively
     public class OrderUpdatedMessage
     {
         [JsonProperty("i")] public long OrderId { get; set; }
         [JsonProperty("X")] public string Status { get; set; }
+        [JsonProperty("x")] public string ExecutionType { get; set; }
         [JsonProperty("l")] public decimal LastFilledQuantity { get; set; }
+        [JsonProperty("L")] public decimal LastFilledPrice { get; set; }
         [JsonProperty("ap")] public decimal AveragePrice { get; set; }
     }
 }

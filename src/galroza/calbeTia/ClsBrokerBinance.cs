@@ -12,8 +12,8 @@ namespace calbeTia
 
         private string _listenKey;  // for user data stream
 
-        public string urlApi { get { return _testnet ? "https://testnet.binancefuture.com" : "https://fapi.binance.com"; } }
-        public string urlStream { get { return _testnet ? "wss://stream.binancefuture.com/ws/" : "wss://fstream.binance.com/ws/"; } }
+        public string urlApi { get { return Environment.GetEnvironmentVariable("BINANCE_API_URL") ?? (_testnet ? "https://testnet.binancefuture.com" : "https://fapi.binance.com"); } }
+        public string urlStream { get { return Environment.GetEnvironmentVariable("BINANCE_STREAM_URL") ?? (_testnet ? "wss://stream.binancefuture.com/ws/" : "wss://fstream.binance.com/ws/"); } }
 
         private int _retried = 0;
 
