@@ -78,8 +78,10 @@ namespace calbeTia.Tests
             F.Type("query all");
             Assert.Contains(Running, F.Stub.WaitFor("[serverQ] worker {\"id\":\"1\"", mark));
 
+            string quote = "Quotes/Worker-1.quote";
+            if (File.Exists(quote)) File.Delete(quote);
             F.Type("quote 31000");
-            StubFixture.WaitFor(() => File.Exists("Quotes/Worker-1.quote") && File.ReadAllText("Quotes/Worker-1.quote").Contains("\"price\":31000"), "the quote");
+            StubFixture.WaitFor(() => File.Exists(quote) && File.ReadAllText(quote).Contains("\"price\":31000"), "the quote");
 
             F.Type("hello worker");
             F.Console.WaitFor("Unknown command: hello worker");
