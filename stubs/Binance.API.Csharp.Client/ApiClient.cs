@@ -54,7 +54,7 @@ namespace Binance.API.Csharp.Client
 
         private readonly string _apiUrl;
         private readonly string _streamUrl;
-        private readonly HMACSHA256 _hmac;
+        private readonly byte[] _secret;
         private readonly HttpClient _http = new HttpClient();
         private readonly List<ClientWebSocket> _sockets = new();
 
@@ -62,7 +62,7 @@ namespace Binance.API.Csharp.Client
         {
             _apiUrl = apiUrl;
             _streamUrl = webSocketEndpoint;
-            _hmac = new HMACSHA256(Encoding.UTF8.GetBytes(apiSecret));
+            _secret = Encoding.UTF8.GetBytes(apiSecret);
             if (addDefaultHeaders)
                 _http.DefaultRequestHeaders.Add("X-MBX-APIKEY", apiKey);
         }
@@ -73,7 +73,7 @@ namespace Binance.API.Csharp.Client
             if (isSigned)
             {
                 query += (query == "" ? "" : "&") + "timestamp=" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                query += "&signature=" + Convert.ToHexString(_hmac.ComputeHash(Encoding.UTF8.GetBytes(query))).ToLowerInvariant();
+                query += "&signature=" + Convert.ToHexStringLower(HMACSHA256.HashData(_secret, Encoding.UTF8.GetBytes(query)));
             }
             string url = _apiUrl + endpoint + (query == "" ? "" : "?" + query);
             using var request = new HttpRequestMessage(new HttpMethod(method.ToString()), url);

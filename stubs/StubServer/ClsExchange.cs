@@ -24,7 +24,7 @@ namespace StubServer
         }
 
         private readonly string _key;
-        private readonly HMACSHA256 _hmac;
+        private readonly byte[] _secret;
         private readonly object _lock = new();
         private decimal _wallet = 10000;
         private long _nextId = 0;
@@ -38,7 +38,7 @@ namespace StubServer
         public ClsExchange(string key, string secret)
         {
             _key = key;
-            _hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secret));
+            _secret = Encoding.UTF8.GetBytes(secret);
         }
 
         private static long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -53,7 +53,7 @@ namespace StubServer
             {
                 string query = req.QueryString.Value?.TrimStart('?') ?? "";
                 int i = query.LastIndexOf("&signature=");
-                string expect = i < 0 ? null : Convert.ToHexString(_hmac.ComputeHash(Encoding.UTF8.GetBytes(query[..i]))).ToLowerInvariant();
+                string expect = i < 0 ? null : Convert.ToHexStringLower(HMACSHA256.HashData(_secret, Encoding.UTF8.GetBytes(query[..i])));
                 if (expect == null || expect != query[(i + 11)..] || !req.Query.ContainsKey("timestamp"))
                     return Error(400, -1022, "Signature for this request is not valid.");
             }
