@@ -180,7 +180,7 @@ namespace calbeTia
             StgBase stg = Global.workStrategy;
             if (stg == null) return;
 
-            decimal price = decimal.Parse(sp);
+            decimal price = decimal.Parse(sp, System.Globalization.CultureInfo.InvariantCulture);
             QuoteEntry qe = new QuoteEntry();
             qe.symbol = stg.交易貨幣 + "USDT";
             qe.price = price;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
@@ -76,12 +77,12 @@ namespace calbeTia
         {
             if (ratio_or_point.Last() == '%')
             {
-                decimal p = decimal.Parse(ratio_or_point.Substring(0, ratio_or_point.Length - 1));
+                decimal p = decimal.Parse(ratio_or_point.Substring(0, ratio_or_point.Length - 1), CultureInfo.InvariantCulture);
                 return price * p / 100;
             }
             else
             {
-                return decimal.Parse(ratio_or_point);
+                return decimal.Parse(ratio_or_point, CultureInfo.InvariantCulture);
             }
         }
 

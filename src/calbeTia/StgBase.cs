@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Binance.API.Csharp.Client.Models.WebSocket;
 using Google.Cloud.Firestore;
+using Nito.AsyncEx;
 
 namespace calbeTia
 {
@@ -23,6 +24,8 @@ namespace calbeTia
 
         // trade records by OrderId
         public ConcurrentDictionary<string, ClsTradeRecord> dictRecord = new ConcurrentDictionary<string, ClsTradeRecord>();
+        // an order's update may come before its answer: it waits until the order's record is stored
+        private readonly AsyncLock _orderLock = new AsyncLock();
 
         public static StgBase CreateStrategy(string name)
         {
@@ -97,6 +100,7 @@ namespace calbeTia
 
         protected async Task SendOrder(StgItemBase item, string bs, int lots, decimal price, enum狀態 狀態)
         {
+            using var locked = await _orderLock.LockAsync();
             enum狀態 back = item.狀態;
             item.狀態 = 狀態;
 
@@ -131,16 +135,19 @@ namespace calbeTia
 
         private async Task DoOrderUpdate(OrderUpdatedMessage msg)
         {
+            using var locked = await _orderLock.LockAsync();
             if (!dictRecord.TryGetValue(msg.OrderId.ToString(), out ClsTradeRecord rec))
                 return;
 
             rec.部分成交量 += msg.LastFilledQuantity;
             rec.狀態 = msg.Status;
+            StgItemBase item = 子策略.First(x => x.編號 == rec.子策略);
+            if (msg.Status is "CANCELED" or "REJECTED" or "EXPIRED")
+                item.狀態 = (item.狀態 == enum狀態.進場中) ? enum狀態.空手 : enum狀態.持倉;
             if (msg.Status != "FILLED")
                 return;
 
             rec.成交價 = msg.AveragePrice;
-            StgItemBase item = 子策略.First(x => x.編號 == rec.子策略);
             if (item.狀態 == enum狀態.進場中)
             {
                 item.狀態 = enum狀態.持倉;

@@ -1,6 +1,7 @@
 // Stand-in for Binance USDⓈ-M futures: the REST endpoints and websocket streams calbeTia uses.
 // It keeps a USDT wallet and, per symbol, leverage, margin type, position amount and entry price;
-// MARKET orders fill at the last trade price. API key and signatures are checked against --key/--secret.
+// MARKET orders fill at the last trade price. API key and signatures are checked against --key/--secret,
+// and, as on Binance, a parameter given twice or a number not written with a decimal point is refused.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net.WebSockets;
@@ -57,6 +58,8 @@ namespace StubServer
                 if (expect == null || expect != query[(i + 11)..] || !req.Query.ContainsKey("timestamp"))
                     return Error(400, -1022, "Signature for this request is not valid.");
             }
+            if (req.Query.Any(p => p.Value.Count > 1))
+                return Error(400, -1101, "Duplicate values for a parameter detected.");
             lock (_lock)
                 return answer(req.Query);
         }
@@ -81,7 +84,12 @@ namespace StubServer
                 pos.isolated = isolated;
                 return Results.Json(new { code = 200, msg = "success" });
             }));
-            app.MapPost("/fapi/v1/order", (HttpRequest req) => Call(req, true, Order));
+            app.MapPost("/fapi/v1/order", async (HttpRequest req) =>
+            {
+                IResult answer = Call(req, true, Order);
+                await Task.Delay(200);   // the fill on the user data streams first, then the answer, as Binance may
+                return answer;
+            });
             app.MapDelete("/fapi/v1/allOpenOrders", (HttpRequest req) => Call(req, true,
                 q => Results.Json(new { code = 200, msg = "The operation of cancel all open order is done." })));
             app.MapPost("/fapi/v1/listenKey", (HttpRequest req) => Call(req, false, q =>
@@ -127,7 +135,8 @@ namespace StubServer
             if (q["type"] != "MARKET") return Error(400, -1116, "Invalid orderType.");
             if (!_positions.TryGetValue(symbol, out var pos)) return Error(400, -1121, "Invalid symbol.");
             if (!_lastPrice.TryGetValue(symbol, out decimal price)) return Error(400, -2010, "No trade price for " + symbol + " yet.");
-            decimal qty = decimal.Parse(q["quantity"][0], CultureInfo.InvariantCulture);
+            if (!decimal.TryParse(q["quantity"], NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out decimal qty))
+                return Error(400, -1100, "Illegal characters found in parameter 'quantity'.");
             decimal amt = (side == "BUY") ? qty : -qty;
 
             if (pos.positionAmt == 0 || Math.Sign(pos.positionAmt) == Math.Sign(amt))
@@ -149,8 +158,7 @@ namespace StubServer
                 ["o"] = new Dictionary<string, object> { ["s"] = symbol, ["c"] = clientOrderId, ["S"] = side, ["o"] = "MARKET",
                     ["q"] = qty, ["ap"] = price, ["X"] = "FILLED", ["x"] = "TRADE", ["i"] = orderId, ["l"] = qty, ["z"] = qty, ["L"] = price }
             };
-            // the answer first, then the fill on the user data streams
-            _ = Task.Delay(200).ContinueWith(_ => Send(s => _listenKeys.ContainsKey(s), update));
+            _ = Send(s => _listenKeys.ContainsKey(s), update);
             return Results.Json(new { orderId, clientOrderId, symbol, side, type = "MARKET", origQty = qty, status = "NEW", positionSide = "BOTH" });
         }
 

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -47,8 +48,9 @@ namespace calbeTia.Tests
         [Fact]
         public void PctOrPt_takes_percent_or_points()
         {
-            Assert.Equal(300M, ClsUtil.PctOrPt(30000M, "1%"));
-            Assert.Equal(250M, ClsUtil.PctOrPt(30000M, "250"));
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // the settings' numbers keep their decimal point
+            Assert.Equal(150M, ClsUtil.PctOrPt(30000M, "0.5%"));
+            Assert.Equal(250.5M, ClsUtil.PctOrPt(30000M, "250.5"));
         }
     }
 }

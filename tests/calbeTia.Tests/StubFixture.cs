@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
 using Xunit;
 
@@ -20,7 +21,7 @@ namespace calbeTia.Tests
         }
     }
 
-    // the StubServer process, and worker 1 started in this process as Program starts it
+    // the StubServer process, and worker 1 started in this process as Program starts it, on a machine whose numbers have a decimal comma
     public class StubFixture : IDisposable
     {
         public readonly string Data = TestData.Make();
@@ -39,6 +40,7 @@ namespace calbeTia.Tests
             Environment.SetEnvironmentVariable("BINANCE_API_URL", "http://127.0.0.1:8086");
             Environment.SetEnvironmentVariable("BINANCE_STREAM_URL", "ws://127.0.0.1:8086/ws/");
             Environment.SetEnvironmentVariable("CYPERBOT_URL", "http://127.0.0.1:8086");
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
 
             _stub = Start(Path.Combine(Root, "stubs", "StubServer", BinPath, "StubServer.dll"), Stub, "--key", TestData.Key, "--secret", TestData.Secret);
             Stub.WaitFor("StubServer is ready");

@@ -80,8 +80,8 @@ namespace calbeTia.Tests
 
             string quote = "Quotes/Worker-1.quote";
             if (File.Exists(quote)) File.Delete(quote);
-            F.Type("quote 31000");
-            StubFixture.WaitFor(() => File.Exists(quote) && File.ReadAllText(quote).Contains("\"price\":31000"), "the quote");
+            F.Type("quote 31000.5");
+            StubFixture.WaitFor(() => File.Exists(quote) && File.ReadAllText(quote).Contains("\"price\":31000.5"), "the quote");
 
             F.Type("hello worker");
             F.Console.WaitFor("Unknown command: hello worker");
@@ -107,12 +107,21 @@ namespace calbeTia.Tests
         public async Task No_quote_for_100_seconds_reports_and_logs_in_again()
         {
             int mark = F.Stub.Count, logins = F.Console.Count;
+            var broker = typeof(ClsAgent).GetField("_broker", BindingFlags.NonPublic | BindingFlags.Instance);
+            int ticks = ((ClsBroker)broker.GetValue(Global.agent)).timeoutCount;
+            StubFixture.WaitFor(() => ((ClsBroker)broker.GetValue(Global.agent)).timeoutCount != ticks, "a timer tick");   // so that the timer's loop sleeps through the re-login
             for (int i = 0; i < 20; i++)
                 await Global.agent.IncTimeout();
             F.Stub.WaitFor("[serverQ] msg [worker-1] DISCONNECTED by over 100 seconds", mark);
             F.Stub.WaitFor("[bot] [worker-1] DISCONNECTED by over 100 seconds", mark);
             F.Console.WaitFor("LOGIN successfully.", logins);
             Assert.True(Global.agent.IsLogin);
+
+            // one timer loop goes on: a tick every 5 seconds
+            ClsBroker relogged = (ClsBroker)broker.GetValue(Global.agent);
+            ticks = relogged.timeoutCount;
+            await Task.Delay(10500);
+            Assert.InRange(relogged.timeoutCount - ticks, 1, 3);
         }
 
         [Fact]
@@ -184,7 +193,7 @@ namespace calbeTia.Tests
         }
 
         [Fact]
-        public void A_partial_fill_holds_the_item_until_the_order_is_filled()
+        public void A_partial_fill_holds_the_item_until_the_order_is_filled_and_an_expired_order_puts_it_back()
         {
             StgBase stg = F.Reset();
             StgItemBase item = stg.子策略[0];
@@ -201,6 +210,13 @@ namespace calbeTia.Tests
             StubFixture.WaitFor(() => item.狀態 == enum狀態.持倉, "the fill");
             Assert.Equal(0.001M, rec.部分成交量);
             Assert.Equal(30010M, rec.成交價);
+            Assert.Equal(1, item.部位);
+
+            // an exit order that expires leaves the item held
+            item.狀態 = enum狀態.出場中;
+            stg.dictRecord["900002"] = new ClsTradeRecord { OrderId = "900002", 子策略 = 1, 動作 = "SELL", 口數 = 1, 數量 = 0.001M, 狀態 = "NEW" };
+            Global.queueOrderUpdate.Add(new OrderUpdatedMessage { OrderId = 900002, Status = "EXPIRED" });
+            StubFixture.WaitFor(() => item.狀態 == enum狀態.持倉, "the item held again");
             Assert.Equal(1, item.部位);
         }
     }

@@ -57,11 +57,11 @@ namespace calbeTia
             if (_localTimer == null)
             {
                 Global.AddInfo("Start watching timer.");
-                _localTimer = new object();
+                object timer = _localTimer = new object();
 
                 try
                 {
-                    while (_localTimer != null)
+                    while (_localTimer == timer)  // a re-login's new loop takes over
                     {
                         await Task.Delay(5 * 1000);
                         await DoTimerTick();

@@ -287,7 +287,7 @@ namespace calbeTia
             if (order.qty == 0)
                 return "";
 
-            string args = $"symbol={order.symbol}&side={order.bs}&quantity={order.qty}&quantity={order.qty}&recvWindow=5000";
+            string args = FormattableString.Invariant($"symbol={order.symbol}&side={order.bs}&quantity={order.qty}&recvWindow=5000");
             args += "&type=MARKET";
 
             if (!_testnet)
@@ -314,8 +314,8 @@ namespace calbeTia
             if (order.qty == 0)
                 return "";
 
-            string args = $"symbol={order.symbol}&side={order.bs}&quantity={order.qty}&quantity={order.qty}&recvWindow=5000";
-            args += $"&type=LIMIT&price={order.price}&timeInForce=GTC";
+            string args = FormattableString.Invariant($"symbol={order.symbol}&side={order.bs}&quantity={order.qty}&recvWindow=5000");
+            args += FormattableString.Invariant($"&type=LIMIT&price={order.price}&timeInForce=GTC");
 
             try
             {

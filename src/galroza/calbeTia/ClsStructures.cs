@@ -81,10 +81,10 @@ namespace calbeTia
                 ;
             else
             {
-                decimal unrealized = maintMargin - unrealizedProfit;
-                if (unrealized <= 0)
+                decimal marginBalance = isolatedWallet + unrealizedProfit;
+                if (marginBalance <= 0)
                     return "0%";
-                return (unrealized / isolatedWallet).ToString("0.0%");
+                return (maintMargin / marginBalance).ToString("0.0%");
             }
             return "--";
         }
