@@ -36,7 +36,7 @@ namespace calbeTia
             Global.AddInfo("Listen to " + subid);
 
             Global.subscriptionId = subid;
-            var startTask = subscriber.StartAsync((PubsubMessage message, CancellationToken cancel) =>
+            _ = subscriber.StartAsync((PubsubMessage message, CancellationToken cancel) =>
             {
                 string value = System.Text.Encoding.UTF8.GetString(message.Data.ToArray());
                 Global.monitor.RunCommand(value).Wait();
@@ -46,17 +46,15 @@ namespace calbeTia
 
         internal async Task RemoveSubscription()
         {
-            bool found = false;
             try
             {
                 // remove subcription
                 string subId = Global.subscriptionId;
-                string projectId = Global.projectId;
                 if (!string.IsNullOrEmpty(subId))
                 {
                     Global.AddInfo("Wait to remove channel " + subId);
                     SubscriberServiceApiClient subscriberService = new SubscriberServiceApiClientBuilder { EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.Build();
-                    SubscriptionName subscriptionName = new SubscriptionName(projectId, subId);
+                    SubscriptionName subscriptionName = new SubscriptionName(Global.projectId, subId);
                     await subscriberService.DeleteSubscriptionAsync(subscriptionName);
                 }
 

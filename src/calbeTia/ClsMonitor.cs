@@ -38,9 +38,7 @@ namespace calbeTia
 
         public async Task SendString(string msg)
         {
-            string topicId = Global.topicServer;
-
-            var topicName = TopicName.FromProjectTopic(Global.projectId, topicId);
+            var topicName = TopicName.FromProjectTopic(Global.projectId, Global.topicServer);
 
             if (_publisher == null)
                 _publisher = await new PublisherClientBuilder { TopicName = topicName, EmulatorDetection = EmulatorDetection.EmulatorOrProduction }.BuildAsync();

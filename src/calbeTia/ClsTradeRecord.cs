@@ -31,10 +31,8 @@ namespace calbeTia
 
         internal object getDbObject()
         {
-            string s1 = JsonConvert.SerializeObject(this);
-            Dictionary<string, object> ret = JsonConvert.DeserializeObject<Dictionary<string, object>>(s1);
-
-            return ret;
+            string json = JsonConvert.SerializeObject(this);
+            return JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
         }
     }
 }

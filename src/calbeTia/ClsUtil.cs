@@ -69,8 +69,7 @@ namespace calbeTia
 
         internal static DateTime TimestampToDateTime(long timestamp)
         {
-            var dateTime = DateTimeOffset.FromUnixTimeMilliseconds(timestamp).DateTime;
-            return dateTime;
+            return DateTimeOffset.FromUnixTimeMilliseconds(timestamp).DateTime;
         }
 
         public static decimal PctOrPt(decimal price, string ratio_or_point)

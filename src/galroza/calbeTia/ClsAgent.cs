@@ -163,7 +163,7 @@ namespace calbeTia
         }
         public async Task DoCancelOrder(ClsOrder order)
         {
-            Global.dictOrder.TryRemove(order.orderId.ToString(), out _);
+            Global.dictOrder.TryRemove(order.orderId, out _);
             await _broker.DoCancelOrder(order.symbol, order.orderId);
         }
         public async Task DoCancelAllOrders(string symbol)
@@ -172,8 +172,7 @@ namespace calbeTia
         }
         public async Task<decimal> GetPositionAmt(string symbol)
         {
-            decimal pos = await _broker.GetPositionAmt(symbol);
-            return pos;
+            return await _broker.GetPositionAmt(symbol);
         }
         public async Task DoSaveTradeRecord(string fileName)
         {

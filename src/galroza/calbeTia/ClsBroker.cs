@@ -56,8 +56,7 @@ namespace calbeTia
         }
         public virtual async Task<decimal> GetPositionAmt(string symbol)
         {
-            decimal pos = 0;
-            return pos;
+            return 0;
         }
         public virtual async Task DoSaveTradeRecord(string fileName)
         {

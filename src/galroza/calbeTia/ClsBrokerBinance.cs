@@ -1,5 +1,4 @@
 using Binance.API.Csharp.Client;
-using Binance.API.Csharp.Client.Domain.Interfaces;
 using Binance.API.Csharp.Client.Models.WebSocket;
 
 namespace calbeTia
@@ -58,7 +57,7 @@ namespace calbeTia
         {
             _apiClient = new ApiClient(_account.APIKey, _account.Secret, urlApi, urlStream, true);
 
-            _binanceClient = new BinanceClient((IApiClient)_apiClient, false);
+            _binanceClient = new BinanceClient(_apiClient, false);
 
             if (_retried > 0)
             {
@@ -130,7 +129,7 @@ namespace calbeTia
             _apiClient.KeepAlive();
             if (_binanceClient != null && !string.IsNullOrEmpty(_listenKey))
             {
-                var _ = _binanceClient.KeepAliveUserStream(_listenKey);
+                _ = _binanceClient.KeepAliveUserStream(_listenKey);
             }
             AddServerInfo("Keep alive.");
         }
@@ -355,7 +354,7 @@ namespace calbeTia
 
             try
             {
-                var rs = await _apiClient.CallAsync<JOrder>(Binance.API.Csharp.Client.Models.Enums.ApiMethod.DELETE, "/fapi/v1/allOpenOrders", true, args);
+                await _apiClient.CallAsync<JOrder>(Binance.API.Csharp.Client.Models.Enums.ApiMethod.DELETE, "/fapi/v1/allOpenOrders", true, args);
                 AddServerInfo($"[Order] Cancel all open orders.");
             }
             catch (Exception ex)
@@ -368,8 +367,7 @@ namespace calbeTia
         public override async Task<decimal> GetPositionAmt(string symbol)
         {
             var accountInfo = await apiAccount();
-            decimal pos;
-            pos = 0;
+            decimal pos = 0;
             foreach (JPosition position in accountInfo.positions)
             {
                 if (position.symbol == symbol)
