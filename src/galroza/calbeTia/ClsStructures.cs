@@ -77,9 +77,7 @@ namespace calbeTia
 
         public string CalcMarginRatio()
         {
-            if (!isolated || (positionAmt == 0) || (isolatedWallet == 0))
-                ;
-            else
+            if (isolated && (positionAmt != 0) && (isolatedWallet != 0))
             {
                 decimal marginBalance = isolatedWallet + unrealizedProfit;
                 if (marginBalance <= 0)
