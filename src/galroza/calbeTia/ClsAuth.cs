@@ -14,8 +14,8 @@ namespace calbeTia
 
         public void GoogleCredential()
         {
-            string exePath = AppDomain.CurrentDomain.BaseDirectory + "galroza-server.json";
-            Environment.SetEnvironmentVariable("GOOGLE_APPLICATION_CREDENTIALS", exePath);
+            string credentialPath = AppDomain.CurrentDomain.BaseDirectory + "galroza-server.json";
+            Environment.SetEnvironmentVariable("GOOGLE_APPLICATION_CREDENTIALS", credentialPath);
         }
         public void SetIds(string workerId, string serverId)
         {

@@ -175,10 +175,10 @@ namespace calbeTia
             string endpoint = "/fapi/v2/account";
             var info = await _apiClient.CallAsync<JAccountInfo>(Binance.API.Csharp.Client.Models.Enums.ApiMethod.GET, endpoint, true, null);
 
-            string endpoint2 = "/fapi/v1/positionSide/dual";
-            var info2 = await _apiClient.CallAsync<JPositionMode>(Binance.API.Csharp.Client.Models.Enums.ApiMethod.GET, endpoint2, true, null);
+            string endpointMode = "/fapi/v1/positionSide/dual";
+            var positionMode = await _apiClient.CallAsync<JPositionMode>(Binance.API.Csharp.Client.Models.Enums.ApiMethod.GET, endpointMode, true, null);
 
-            info.dualSide = info2.dualSidePosition;
+            info.dualSide = positionMode.dualSidePosition;
             return info;
         }
 
@@ -258,12 +258,12 @@ namespace calbeTia
             AddServerInfo("BaseCoin = " + Global.account.BaseCoin);
 
             var handler = new ApiClient.MessageHandler<AggregateTradeMessage>(AggregateTradesHandler);
-            string sym = Global.baseCoin.ToLower();
-            string tgt = Global.tradeCoin.ToLower();
-            string topic = string.Format("{0}{1}@aggTrade", tgt, sym);
+            string baseCoin = Global.baseCoin.ToLower();
+            string tradeCoin = Global.tradeCoin.ToLower();
+            string topic = string.Format("{0}{1}@aggTrade", tradeCoin, baseCoin);
             _apiClient.ConnectToWebSocket(topic, handler, false);
 
-            AddServerInfo(tgt + sym + " is registered.");
+            AddServerInfo(tradeCoin + baseCoin + " is registered.");
         }
 
         private void DoUnsubscribeProducts()
